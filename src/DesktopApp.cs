@@ -129,20 +129,20 @@ public sealed class DesktopApp : ApplicationContext, ISetupHost, IWizardHost
         {
             if (AppPackage.IsPackaged)
             {
-                var ctx = new StoreContextAdapter(hwnd: () => WindowHandle());
+                var ctx = new StoreContextAdapter(hwndProvider: () => WindowHandle());
                 _store = new StoreEntitlementService(
-                    isStoreDistributed: true,
-                    context: ctx,
+                    storeLane: true,
+                    adapter: ctx,
                     runOnUi: RunOnUi,
-                    onStatus: msg => Toasts.ShowNotification("DalvaLin Pro", msg)
+                    notifyUser: msg => Toasts.ShowNotification("DalvaLin Pro", msg)
                 );
                 _storeBridge = new StoreDashboardBridge(_store);
             }
             else
             {
                 _store = new StoreEntitlementService(
-                    isStoreDistributed: false,
-                    context: null,
+                    storeLane: false,
+                    adapter: null,
                     runOnUi: RunOnUi
                 );
                 _storeBridge = null;
@@ -277,27 +277,26 @@ public sealed class DesktopApp : ApplicationContext, ISetupHost, IWizardHost
     private async Task RunStartupSequenceAsync(bool forceRespawn = false)
     {
         var controller = new StartupController(
-            resolveSsgBinary: SsgPath.ResolveSsgBinary,
+            resolveSsg: SsgPath.ResolveSsgBinary,
             ssgEnv: SsgPath.SsgEnv,
             startDaemon: (path, env) => _daemon.StartAsync(path, env, forceRespawn),
-            onDaemonReady: handles => _daemonHandles = handles,
+            onDaemonStarted: handles => _daemonHandles = handles,
             emitStatus: EmitSetupStatus,
-            wizardIsComplete: WizardState.IsComplete,
-            refreshTrayMenu: RefreshTray,
-            showWizardWindow: () => RunOnUiSync(ShowWizardWindowCore),
-            showMainWindow: () => RunOnUiSync(() =>
+            wizardComplete: WizardState.IsComplete,
+            refreshTray: RefreshTray,
+            openWizard: () => RunOnUiSync(ShowWizardWindowCore),
+            openMainAndFlush: () => RunOnUiSync(() =>
             {
                 ShowMainWindowCore("");
                 FlushPendingFileOpens();
             }),
-            closeSetupWindow: () =>
+            scheduleSplashClose: () =>
             {
                 // Closing the setup window is delayed by 400 ms and posted to the UI thread, so
                 // the next window is shown before the splash goes away.
                 _ = Task.Delay(400).ContinueWith(_ => RunOnUi(CloseSetupWindow));
             },
-            logger: null,
-            hasValidEntitlement: DaemonManager.HasValidLicenseJwt
+            hasValidLicense: DaemonManager.HasValidLicenseJwt
         );
         await controller.RunAsync().ConfigureAwait(false);
         // The pollers start only once the daemon handles are set. Every poller needs
@@ -988,7 +987,7 @@ public sealed class DesktopApp : ApplicationContext, ISetupHost, IWizardHost
 
     public string DefaultProjectDir() => ProjectDir.Resolve();
 
-    public (bool Canceled, string DirPath, string FolderName) PickDirectory(string? startDir, string? title)
+    public (bool ok, string path, string reason) PickDirectory(string startDir, string title)
     {
         return Dialogs.PickDirectory(startDir, title);
     }
@@ -1056,7 +1055,7 @@ public sealed class DesktopApp : ApplicationContext, ISetupHost, IWizardHost
                 );
                 continue;
             }
-            if (intent.Kind == ArgIntentKind.OpenUrl)
+            if (intent.Kind == ArgIntentKind.RaiseDashboard)
             {
                 Logging.Log("open-url received (dalvalin:// deep link)");
                 // A bare deep link opens the dashboard only when it can actually show something.

@@ -599,7 +599,7 @@ public sealed class DaemonManager
             }
 
             using var res = await Http.SendAsync(req, HttpCompletionOption.ResponseContentRead, cts.Token).ConfigureAwait(false);
-            // The all-default result has Available = false, so callers can tell "no data" apart
+            // The all-default result has Present = false, so callers can tell "no data" apart
             // from "protection off".
             if (!res.IsSuccessStatusCode)
                 return new ProtectionStatus(false, false, "", 0, 0, 0, 0);
@@ -613,7 +613,7 @@ public sealed class DaemonManager
             }
 
             // These helpers default missing or mistyped fields to false, 0 or "". A present but
-            // malformed guard still gives Available = true.
+            // malformed guard still gives Present = true.
             static bool GetBool(string key, ref JsonElement g)
                 => g.TryGetProperty(key, out var el) && el.ValueKind == JsonValueKind.True;
             // Numbers that don't fit in Int32 also read as 0.
@@ -627,11 +627,11 @@ public sealed class DaemonManager
                 => g.TryGetProperty(key, out var el) && el.ValueKind == JsonValueKind.String
                    ? el.GetString() ?? "" : "";
 
-            // Available is true only once the configGuard object exists, even if every field
+            // Present is true only once the configGuard object exists, even if every field
             // inside defaulted.
             return new ProtectionStatus(
-                Available: true,
-                ProtectionEnabled: GetBool("protectionEnabled", ref guard),
+                Present: true,
+                Enabled: GetBool("protectionEnabled", ref guard),
                 Status: GetString("status", ref guard),
                 ProtectedFileCount: GetInt("protectedFileCount", ref guard),
                 DriftOpenCount: GetInt("driftOpenCount", ref guard),
@@ -688,8 +688,8 @@ public sealed class DaemonManager
                    ? el.GetString() ?? "" : "";
 
             return new MemoryProtectionStatus(
-                Available: true,
-                ProtectionEnabled: GetBool("protectionEnabled", ref guard),
+                Present: true,
+                Enabled: GetBool("protectionEnabled", ref guard),
                 Status: GetString("status", ref guard),
                 ProtectedFileCount: GetInt("protectedFileCount", ref guard),
                 DriftOpenCount: GetInt("driftOpenCount", ref guard),

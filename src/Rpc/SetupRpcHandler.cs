@@ -20,7 +20,7 @@ public sealed class SetupRpcHandler
 
     public void Register(IRpcRegistrar reg)
     {
-        reg.Register("retryStartup", (_) =>
+        reg.Register("retryStartup", (p) =>
         {
             Logging.Log("retryStartup requested");
             // The retry runs detached so the RPC returns at once. The continuation only logs
@@ -79,7 +79,7 @@ public sealed class SetupRpcHandler
             return Task.FromResult<object?>(new { ok = true });
         });
 
-        reg.Register("signInAndRetry", (_) =>
+        reg.Register("signInAndRetry", (p) =>
         {
             Logging.Log("signInAndRetry requested");
             _ = _host.SignInAndRetryAsync().ContinueWith(t =>
@@ -109,7 +109,7 @@ public sealed class SetupRpcHandler
 
         // activateSubscription: called by the paywall "Activate" button; the
         // host activates the account and then re-runs the startup flow.
-        reg.Register("activateSubscription", (_) =>
+        reg.Register("activateSubscription", (p) =>
         {
             Logging.Log("activateSubscription requested");
             _ = _host.ActivateAndRetryAsync().ContinueWith(t =>

@@ -359,9 +359,8 @@ public sealed class WizardRpcHandler
 
     static AgentMetaDto ToDto(AgentMetaRecord m, Dictionary<string, AdapterDetection> detection)
     {
-        // An agent missing from the detection map is reported as neither detected nor healthy. The
-        // null-forgiving `d!` is only reached once TryGetValue has succeeded.
-        bool hasDetection = detection.TryGetValue(m.Id, out AdapterDetection? d);
+        // An agent missing from the detection map is reported as neither detected nor healthy.
+        bool hasDetection = detection.TryGetValue(m.Id, out AdapterDetection d);
         return new AgentMetaDto
         {
             Id = m.Id,
@@ -371,8 +370,8 @@ public sealed class WizardRpcHandler
             Accent = m.Accent,
             Glyph = m.Glyph,
             Recommended = m.Recommended,
-            Detected = hasDetection && d!.Detected,
-            Healthy = hasDetection && d!.Healthy,
+            Detected = hasDetection && d.Detected,
+            Healthy = hasDetection && d.Healthy,
         };
     }
 

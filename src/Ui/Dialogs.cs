@@ -58,7 +58,7 @@ public static class Dialogs
             {
                 // Invoke blocks the caller until the dialog closes on the UI thread, and passes
                 // DoPick's tuple back to it.
-                return anchor.Invoke(() => DoPick(startDir, title));
+                return ((bool, string?, string?))anchor.Invoke(() => DoPick(startDir, title));
             }
         }
         return DoPick(startDir, title);

@@ -12,8 +12,8 @@ public sealed record RollbackState(
 public sealed record RollbackResult(RollbackOutcome Outcome, string Message, RollbackState? State)
 {
     /// <summary>
-    /// Only RolledBack and Eligible map to 0; every other outcome, such as not eligible or failed,
+    /// Only Restored and WouldRestore map to 0; every other outcome, such as not eligible or failed,
     /// exits with 1, which scripts can test.
     /// </summary>
-    public int ExitCode => Outcome is RollbackOutcome.RolledBack or RollbackOutcome.Eligible ? 0 : 1;
+    public int ExitCode => Outcome is RollbackOutcome.Restored or RollbackOutcome.WouldRestore ? 0 : 1;
 }
