@@ -4,6 +4,7 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using System.Reflection;
 using System.Text.Json;
+using DalvaLin.Desktop.Core;
 using DalvaLin.Desktop.Daemon;
 using DalvaLin.Desktop.Integration;
 using DalvaLin.Desktop.Ui;
@@ -141,6 +142,9 @@ internal static class UiThread
         using var ready = new ManualResetEventSlim();
         Jobs.Add(() =>
         {
+            // Mono's Application.Run leaves a plain context behind when it ends; the next app must
+            // capture the WinForms one, as a first start does.
+            SynchronizationContext.SetSynchronizationContext(_context);
             try { created = create(); }
             catch (Exception ex) { failure = ex; }
             _loopRunning = failure is null;
@@ -166,6 +170,9 @@ internal sealed class AppHarness : IDisposable
 
     public AppHarness(params string[] args)
     {
+        // Telemetry is one per process and stops for good at an app's shutdown; each app here is a
+        // fresh process start.
+        typeof(Telemetry).GetField("_shutDown", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Telemetry.Shared, false);
         _exited = UiThread.RunLoop(() =>
         {
             var app = new DesktopApp(args);
@@ -208,6 +215,9 @@ internal sealed class AppHarness : IDisposable
             try { OnUi(() => App.GracefulShutdown()); } catch { }
             _exited.Wait(20_000);
         }
+        // Under Mono a cancelled WaitForConnectionAsync still accepts one more connection, and the
+        // app it belonged to would route it: hand that accept an empty argv so no later app loses one.
+        SingleInstance.ForwardArgsToPrimary(Array.Empty<string>());
     }
 }
 
