@@ -249,14 +249,14 @@ public sealed class WizardRpcHandler
             {
                 string? projectDir = GetString(p, "projectDir");
                 string? client = GetString(p, "client");
-                bool smart = GetBool(p, "noSmart") != false;
+                bool noSmart = GetBool(p, "noSmart") == true;
                 bool noRules = GetBool(p, "noRules") == true;
                 bool noSelfProtection = GetBool(p, "selfProtection") == false;
                 // A missing projectDir falls back to the host default. An empty string is passed
                 // through as is, unlike in runInstall.
                 projectDir ??= _host.DefaultProjectDir();
                 InitPlanResult r = await SsgCli.BuildInitPlanAsync(
-                    projectDir, client, smart, noRules, noSelfProtection);
+                    projectDir, client, noSmart, noRules, noSelfProtection);
                 return r.Ok
                     ? new { ok = true, plan = r.Plan, equivalentCommand = r.EquivalentCommand }
                     : (object)new { ok = false, error = r.Error, equivalentCommand = r.EquivalentCommand };
