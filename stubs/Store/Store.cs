@@ -135,8 +135,6 @@ namespace Windows.Services.Store
         }
 
         public StorePurchaseStatus Status { get; }
-        /// <summary>Always null: the stand-in Store is always reachable.</summary>
-        public Exception? ExtendedError => null;
     }
 
     public enum StorePurchaseStatus
