@@ -121,6 +121,9 @@ public sealed class DaemonManager
     /// </summary>
     internal int HealthMonitorIntervalMs = 10_000;
 
+    /// <summary>Children the health monitor respawned; <see cref="Stop"/> kills them, adopted handles or not.</summary>
+    private readonly List<Process> _respawned = new();
+
     /// <summary>Port the app last stamped its own ssg serve onto; used as the respawn target.</summary>
     internal int? ActiveDashboardPort { get; set; }
 
@@ -1020,6 +1023,12 @@ public sealed class DaemonManager
     public void Stop(DaemonHandles? handles)
     {
         StopHealthMonitor();
+        lock (_respawned)
+        {
+            foreach (var child in _respawned)
+                try { if (!child.HasExited) child.Kill(); } catch { }
+            _respawned.Clear();
+        }
         if (handles is null) return;
         // Adopted handles own nothing; the serve stays for whoever started it.
         if (handles.Adopted) return;
@@ -1250,6 +1259,7 @@ public sealed class DaemonManager
         var stderrTail = new List<string>();
         PipeChildOutput(daemonResult.Child, "daemon (auto-respawn)", stderrTail);
         var child = daemonResult.Child;
+        lock (_respawned) _respawned.Add(child);
         // The Exited handler runs on a pool thread and writes RespawnState outside the tick. The
         // restore can overwrite state that a later tick has already advanced.
         child.Exited += (_, _) =>
@@ -1317,6 +1327,7 @@ public sealed class DaemonManager
         }
 
         PipeChildOutput(serveResult.Child, "serve (auto-respawn)");
+        lock (_respawned) _respawned.Add(serveResult.Child);
         Logging.Log($"health-monitor: respawned ssg serve PID={serveResult.Child.Id} on :{port}");
     }
 

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using DalvaLin.Desktop.Core;
+using DalvaLin.Desktop.Daemon;
 using DalvaLin.Desktop.Integration;
 using DalvaLin.Desktop.Ui;
 using DalvaLin.Desktop.Update;
@@ -104,5 +105,30 @@ public class BehindLicenceTests
         Assert.Contains("Restored version " + AppInfo.Version, output);
         Assert.Equal(oldBuild, File.ReadAllBytes(exe));
         Assert.False(File.Exists(Path.Combine(home.Home, "rollback.json")));
+    }
+
+    [Fact]
+    public void QuitReapsTheDaemonThatTheHealthMonitorRespawned()
+    {
+        using var home = new TestHome();
+        WizardState.Save(s => s.SetupCompleted = true);
+        using var serve = new FakeServe();
+        serve.Json("/healthz", new { status = "ok", version = "1.4.0", pid = 4242 });
+        serve.Json("/api/json/license", new { status = "healthy" });
+        // The profile's daemon runs before the program starts and adopts the serve.
+        using var first = ProcessRunner.Spawn(SsgPath.ResolveSsgBinary()!, new[] { "daemon" }, SsgPath.SsgEnv(), null, "daemon").Child!;
+        Wait.Until(() => ProcQuery.CheckPidLiveness(ProcQuery.DaemonPidPath()).Pid == first.Id, 30_000, "first daemon up");
+
+        using var app = new AppHarness();
+        home.WaitForLog($"adopted existing ssg serve (v1.4.0) on :{serve.Port}");
+        app.Get<DaemonManager>("_daemon").HealthMonitorIntervalMs = 200;
+        first.Kill();
+        home.WaitForLog("[daemon (auto-respawn) stdout] ssg daemon 1.4.0 listening");
+
+        app.ClickTray("quit");
+        Assert.True(app.WaitForExit(), "app quits");
+        Wait.Until(() => ProcQuery.CheckPidLiveness(ProcQuery.DaemonPidPath()).Liveness != ProcQuery.Liveness.Alive, 10_000, "respawned daemon reaped");
+        // The adopted serve was not this program's to stop.
+        Assert.True(PortProbe.ProbePortAsync(serve.Port, 250).GetAwaiter().GetResult());
     }
 }
