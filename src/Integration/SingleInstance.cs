@@ -56,8 +56,9 @@ public static class SingleInstance
         }
 
         var owner = ReadOwner(lockPath);
-        // -1 from ReadOwner covers both read failures and a non-numeric lock body.
-        if (owner <= 0)
+        // -1 from ReadOwner covers both read failures and a non-numeric lock body; 0 is an empty
+        // lock, left by a process that died before writing its pid, and is adopted below.
+        if (owner < 0)
         {
             // Unreadable/corrupt lock: refuse rather than adopt a possibly-live one.
             return false;
@@ -67,11 +68,11 @@ public static class SingleInstance
         {
             return true; // our own stale/duplicate lock
         }
-        if (OwnerIsLiveInstance(owner))
+        if (owner > 0 && OwnerIsLiveInstance(owner))
         {
             return false; // a live DalvaLin Desktop owns it
         }
-        // Owner dead or pid recycled into a non-desktop process: adopt.
+        // Owner dead, pid never written, or pid recycled into a non-desktop process: adopt.
         try { File.Delete(lockPath); } catch { /* ignore */ }
         return TryCreateLock(lockPath);
     }
@@ -123,7 +124,12 @@ public static class SingleInstance
     {
         try
         {
-            if (int.TryParse(File.ReadAllText(path).Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var pid))
+            var body = File.ReadAllText(path).Trim();
+            if (body.Length == 0)
+            {
+                return 0;
+            }
+            if (int.TryParse(body, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var pid))
             {
                 return pid;
             }

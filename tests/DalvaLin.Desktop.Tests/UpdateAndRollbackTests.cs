@@ -104,6 +104,11 @@ public class UpdateAndRollbackTests
         Assert.True(SingleInstance.Acquire());
         Assert.Equal(me, File.ReadAllText(lockFile));
 
+        // A crash between creating the lock and writing its pid leaves it empty.
+        File.WriteAllText(lockFile, "");
+        Assert.True(SingleInstance.Acquire());
+        Assert.Equal(me, File.ReadAllText(lockFile));
+
         File.WriteAllText(lockFile, "garbage");
         Assert.False(SingleInstance.Acquire());
         SingleInstance.Release();
