@@ -39,7 +39,7 @@ public static class ArgvRouter
             {
                 try
                 {
-                    path = Uri.UnescapeDataString(new Uri(arg).LocalPath);
+                    path = new Uri(arg).LocalPath;
                 }
                 catch
                 {

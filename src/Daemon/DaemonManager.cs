@@ -70,6 +70,8 @@ public sealed class DaemonManager
     /// auto-spawning until it recovers or the app is restarted.
     /// </summary>
     internal RespawnState RespawnState { get; private set; } = RespawnState.Initial;
+    /// <summary>Guards RespawnState between the health tick and a respawned daemon's Exited handler.</summary>
+    private readonly object _respawnGate = new();
     /// <summary>
     /// Separate from RespawnState so daemon crashes and serve crashes each count against their own
     /// cap.
@@ -1150,7 +1152,7 @@ public sealed class DaemonManager
 
         // The stop flag is passed too, so the policy can return Suppressed itself.
         var decision = DaemonRespawnPolicy.Evaluate(RespawnState, declaredDead, _operatorStopRequested, Clock());
-        RespawnState = decision.NextState;
+        lock (_respawnGate) RespawnState = decision.NextState;
 
         switch (decision.Action)
         {
@@ -1260,8 +1262,9 @@ public sealed class DaemonManager
         PipeChildOutput(daemonResult.Child, "daemon (auto-respawn)", stderrTail);
         var child = daemonResult.Child;
         lock (_respawned) _respawned.Add(child);
-        // The Exited handler runs on a pool thread and writes RespawnState outside the tick. The
-        // restore can overwrite state that a later tick has already advanced.
+        // The Exited handler runs on a pool thread. It restores RespawnState only while it still
+        // holds this attempt's state, so a later tick's record is never overwritten.
+        var attempted = RespawnState;
         child.Exited += (_, _) =>
         {
             bool looksLikePidguard;
@@ -1276,7 +1279,7 @@ public sealed class DaemonManager
             {
                 // Not a crashed daemon — roll back this attempt's bookkeeping
                 // so a retrying loser can't build up a crash-loop warning.
-                RespawnState = rollbackState;
+                lock (_respawnGate) { if (ReferenceEquals(RespawnState, attempted)) RespawnState = rollbackState; }
                 Logging.Log($"health-monitor: eval daemon respawn PID={child.Id} exited benign " +
                             $"(\"{OwnedDaemonAlreadyListeningMarker}\") — an owned daemon already serves eval; not counted as a crash attempt");
             }

@@ -78,9 +78,10 @@ public static class Autostart
         }
         catch
         {
-            // Fall back to direct write on file-system failures (cross-volume rename, perms).
-            try { File.WriteAllText(p, serialized); } catch { /* best-effort */ }
-            try { if (File.Exists(tmp)) File.Delete(tmp); } catch { /* ignore */ }
+            // Fall back to direct write on file-system failures (cross-volume rename, perms); when
+            // that fails too, the error reaches the caller.
+            try { File.WriteAllText(p, serialized); }
+            finally { try { if (File.Exists(tmp)) File.Delete(tmp); } catch { /* ignore */ } }
         }
     }
 
@@ -172,7 +173,7 @@ public static class Autostart
         }
         catch (Exception e)
         {
-            return new AutostartStatus(false, false, Method, Artifact, $"reg delete: {e.Message}");
+            return new AutostartStatus(TryReadRunValue(out _), false, Method, Artifact, $"reg delete: {e.Message}");
         }
     }
 

@@ -89,7 +89,7 @@ public static class DeepLink
         }
         catch (Exception e)
         {
-            return new DeepLinkStatus(false, Method, SchemeKeyDisplay, $"reg delete: {e.Message}");
+            return new DeepLinkStatus(Status().Registered, Method, SchemeKeyDisplay, $"reg delete: {e.Message}");
         }
     }
 

@@ -100,7 +100,7 @@ public static class UpdateState
         cur.NotifiedVersion = version;
         // Fixed UTC format with milliseconds, e.g. 2024-05-01T09:30:15.123Z; the Z is written
         // literally.
-        cur.NotifiedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        cur.NotifiedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
         _ = Save(cur);
     }
 
@@ -121,7 +121,7 @@ public static class UpdateState
         // Touches only the ssg fields, leaving NotifiedHash and NotifiedVersion as loaded.
         StateData cur = Load();
         cur.SsgNotifiedVersion = version;
-        cur.SsgNotifiedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        cur.SsgNotifiedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
         _ = Save(cur);
     }
 

@@ -115,6 +115,7 @@ public static class WindowState
     // new one — only the LAST call's snapshot actually flushes, one write per drag. The pending
     // timer is disposed so we never leak timers. Persisted frames are intentionally last-write-wins.
     private static readonly ConcurrentDictionary<string, Timer> Pending = new();
+    private static readonly object FlushGate = new();
 
     /// <summary>
     /// Persist a window frame. Frames whose width or height are below the sanity floor are
@@ -127,29 +128,33 @@ public static class WindowState
 
         // The timer is created before the old one is removed; a timer already firing may still
         // flush its older frame, though the later one flushes 600 ms after.
-        Timer timer = new(_ => Flush(id, frame), state: null, dueTime: 600, period: Timeout.Infinite);
+        Timer timer = null!;
+        timer = new(_ => Flush(id, frame, timer), state: null, dueTime: 600, period: Timeout.Infinite);
         if (Pending.TryRemove(id, out Timer? old)) old.Dispose();
         Pending[id] = timer;
     }
 
     /// <summary>
-    /// Runs on a thread-pool thread, not the UI thread; the load and save here are not serialized
-    /// across ids, so two flushes can overwrite each other's entries.
+    /// Runs on a thread-pool thread, not the UI thread; the load and save here are serialized
+    /// across ids, so two flushes never overwrite each other's entries.
     /// </summary>
-    private static void Flush(string id, WindowFrame frame)
+    private static void Flush(string id, WindowFrame frame, Timer timer)
     {
-        PersistedStore store = LoadStore();
-        store.Windows[id] = frame;
-        try
+        lock (FlushGate)
         {
-            SaveStore(store);
+            PersistedStore store = LoadStore();
+            store.Windows[id] = frame;
+            try
+            {
+                SaveStore(store);
+            }
+            catch
+            {
+                // Non-fatal: next drag/resize event will retry.
+            }
         }
-        catch
-        {
-            // Non-fatal: next drag/resize event will retry.
-        }
-        // This can remove and dispose a newer timer registered for the same id during this flush,
-        // cancelling that pending save.
-        if (Pending.TryRemove(id, out Timer? t)) t.Dispose();
+        // Only this flush's own timer is removed; a newer one registered for the same id during
+        // the flush stays pending.
+        if (((ICollection<KeyValuePair<string, Timer>>)Pending).Remove(new KeyValuePair<string, Timer>(id, timer))) timer.Dispose();
     }
 }
