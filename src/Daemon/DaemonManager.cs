@@ -745,9 +745,9 @@ public sealed class DaemonManager
                 && bundledVersion is not null
                 && info.Value.Version == bundledVersion)
             {
-                // On the first match the scan stops and returns no stale list. Mismatched serves
-                // on earlier ports are then left running.
-                return new ScanResult(port, Array.Empty<int>());
+                // On the first match the scan stops and returns the mismatched serves collected on
+                // earlier ports as stale.
+                return new ScanResult(port, stale.ToArray());
             }
 
             // When the probe gave no PID, the pidfile's live serve is blamed for this port. That

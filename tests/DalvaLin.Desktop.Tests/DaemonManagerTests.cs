@@ -61,6 +61,13 @@ public class DaemonManagerTests
         serve.Json("/healthz", new { status = "ok", version = "1.3.9" });
         Put(DaemonManager.ServePidPath(), Environment.ProcessId.ToString());
         Assert.Contains(Environment.ProcessId, (await DaemonManager.ScanDefaultPortsAsync("1.4.0")).StaleServePids);
+
+        // A mismatched serve on an earlier port is still returned as stale when a later port matches.
+        serve.Json("/healthz", new { status = "ok", version = "1.3.9", pid = DeadPid });
+        using var later = new FakeServe();
+        later.Json("/healthz", new { status = "ok", version = "1.4.0", pid = Environment.ProcessId });
+        var both = await DaemonManager.ScanDefaultPortsAsync("1.4.0");
+        Assert.Equal((later.Port, DeadPid), (both.AdoptPort, both.StaleServePids.Single()));
     }
 
     static SpawnResult NoSpawn(string path, IEnumerable<string> args, IDictionary<string, string?> env, string? cwd, string label) =>
