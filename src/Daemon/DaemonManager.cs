@@ -184,7 +184,7 @@ public sealed class DaemonManager
             throw new LifecycleBlockedException(marker.State, marker.FailClosed, marker.Message);
         }
 
-        // 1+2. One-pass version+cohort discovery (single JSON probe per
+        // One-pass version+cohort discovery (single JSON probe per
         // attempted port — see ScanDefaultPortsAsync).
         var bundledVersion = BundledVersionProbe(ssgPath);
         // A single scan feeds both decisions below: the adoptable port, and the stale PIDs to
@@ -213,8 +213,7 @@ public sealed class DaemonManager
                 // The kill goes by the pidfile PID, not the PID the serve reported on /healthz. If
                 // the pidfile is missing or dead, nothing is killed here, and the old serve may
                 // still hold the port when the new spawn picks one.
-                var servePid = ReadServePidIfAlive();
-                if (servePid is { } adoptPid)
+                if (ReadServePidIfAlive() is { } adoptPid)
                 {
                     try { KillPid(adoptPid); }
                     catch (Exception ex)
@@ -249,8 +248,7 @@ public sealed class DaemonManager
             // Same kill-by-pidfile approach as the unlicensed-adopt path above.
             Logging.Log($"forceRespawn: reaping same-version serve on :{scan.AdoptPort} " +
                         $"so fresh spawn reads updated license.jwt");
-            var servePid = ReadServePidIfAlive();
-            if (servePid is { } forcePid)
+            if (ReadServePidIfAlive() is { } forcePid)
             {
                 try { KillPid(forcePid); }
                 catch (Exception ex)
@@ -277,7 +275,7 @@ public sealed class DaemonManager
             await Task.Delay(600).ConfigureAwait(false);
         }
 
-        // 3. Decide whether to adopt or spawn the daemon. A stale socket left
+        // Decide whether to adopt or spawn the daemon. A stale socket left
         // by a crashed daemon is reaped first.
         var daemonReap = ReapStaleDaemon();
         // Every outcome is logged, including Live and Absent, so startup decisions can be traced.
@@ -338,7 +336,7 @@ public sealed class DaemonManager
             PipeChildOutput(daemon, "daemon");
         }
 
-        // 4. Spawn serve.
+        // Spawn serve.
         var port = await FindFreePort().ConfigureAwait(false);
         // Any daemon spawned in this call is killed on every failure path below, so none is left
         // behind.
@@ -1142,10 +1140,7 @@ public sealed class DaemonManager
         // would pile a duplicate daemon on top of a working one.
         var declaredDead = reap.Status is not (ReapStatus.Live or ReapStatus.Blocked or ReapStatus.Absent);
 
-        // Keep the state before evaluation so a benign exit of the respawned
-        // daemon can roll back this attempt's bookkeeping.
-        var stateBefore = RespawnState;
-        var wasSurfaced = stateBefore.MaxAttemptsSurfaced;
+        var wasSurfaced = RespawnState.MaxAttemptsSurfaced;
         // Captured before Evaluate overwrites RespawnState; the Exited handler restores it if the
         // respawn exits benign.
         var rollbackState = RespawnState;
@@ -1158,7 +1153,7 @@ public sealed class DaemonManager
         {
             case RespawnAction.RespawnNow:
                 Logging.Log($"health-monitor: eval daemon crash detected ({reap.Detail}) — " +
-                            $"respawn attempt {RespawnState.AttemptCount}/{5}");
+                            $"respawn attempt {RespawnState.AttemptCount}/{DaemonRespawnPolicy.MaxAttempts}");
                 Telemetry.Shared.Emit(TelemetryEvent.DaemonUnhealthy, ok: false);
                 RespawnEvalDaemon(ssgPath, env, rollbackState);
                 break;
@@ -1167,7 +1162,7 @@ public sealed class DaemonManager
                 // Log once, then stay quiet.
                 if (!wasSurfaced)
                 {
-                    Logging.Log($"health-monitor: eval daemon crash-looped {5} times " +
+                    Logging.Log($"health-monitor: eval daemon crash-looped {DaemonRespawnPolicy.MaxAttempts} times " +
                                 $"({reap.Detail}) — giving up auto-respawn until it stays healthy or the app restarts");
                 }
                 break;
@@ -1203,7 +1198,7 @@ public sealed class DaemonManager
         {
             case RespawnAction.RespawnNow:
                 Logging.Log($"health-monitor: ssg serve crash detected ({reap.Detail}) — " +
-                            $"respawn attempt {ServeRespawnState.AttemptCount}/{5}");
+                            $"respawn attempt {ServeRespawnState.AttemptCount}/{DaemonRespawnPolicy.MaxAttempts}");
                 Telemetry.Shared.Emit(TelemetryEvent.DaemonUnhealthy, ok: false);
                 RespawnServe(ssgPath, env);
                 break;
@@ -1211,7 +1206,7 @@ public sealed class DaemonManager
             case RespawnAction.MaxAttemptsExceeded:
                 if (!wasSurfaced)
                 {
-                    Logging.Log($"health-monitor: ssg serve crash-looped {5} times " +
+                    Logging.Log($"health-monitor: ssg serve crash-looped {DaemonRespawnPolicy.MaxAttempts} times " +
                                 $"({reap.Detail}) — giving up auto-respawn until it stays healthy or the app restarts");
                 }
                 break;

@@ -20,7 +20,7 @@ internal readonly record struct RespawnDecision(RespawnAction Action, RespawnSta
 /// </summary>
 internal static class DaemonRespawnPolicy
 {
-    private const int MaxAttempts = 5;
+    internal const int MaxAttempts = 5;
     private const int WindowMinutes = 5;
     private const int BaseBackoffSeconds = 2;
 
