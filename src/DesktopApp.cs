@@ -52,7 +52,7 @@ public sealed class DesktopApp : ApplicationContext, ISetupHost, IWizardHost
     private ProtectionStatus? _protectionStatus;
     private CancellationTokenSource? _protectionPollCts;
 
-    // configguard-v0 — 30s poll interval. Cancelled on shutdown.
+    // 30s poll interval. Cancelled on shutdown.
     private const int ProtectionPollIntervalMs = 30_000;
 
     // Track the last tamper eventAt that we showed a balloon for, so we don't
@@ -69,7 +69,7 @@ public sealed class DesktopApp : ApplicationContext, ISetupHost, IWizardHost
     private int _pendingCount;
     private CancellationTokenSource? _pendingPollCts;
 
-    // dalvalin-sh-exec-v0 — terminal session poller.
+    // Terminal session poller.
     private CancellationTokenSource? _terminalExecCts;
     public DesktopApp(string[] args)
     {
@@ -368,12 +368,12 @@ public sealed class DesktopApp : ApplicationContext, ISetupHost, IWizardHost
         var status = await DaemonManager.ProbeConfigGuardHealthAsync(port.Value).ConfigureAwait(false);
         _protectionStatus = status;
 
-        // memoryguard-v0 — poll memory-guard alongside config-guard on the same
+        // Poll memory-guard alongside config-guard on the same
         // tick.
         var memStatus = await DaemonManager.ProbeMemoryGuardHealthAsync(port.Value).ConfigureAwait(false);
         _memoryProtectionStatus = memStatus;
 
-        // ssg-upgrade-notification — poll the daemon's update state and surface it
+        // Poll the daemon's update state and surface it
         // through the TrayMenuState SsgUpdateInfo (rendered as a "SSG vX available" item).
         var probe = await DaemonManager.ProbeSsgUpdateAsync(port.Value).ConfigureAwait(false);
         // The update entry is set only when the daemon reports an update and gives a non-empty
@@ -400,7 +400,7 @@ public sealed class DesktopApp : ApplicationContext, ISetupHost, IWizardHost
                 $"criticalOpen={status.DriftCriticalOpen}) - notified");
         }
 
-        // memoryguard-v0 — same notify-once-per-eventAt pattern for memory tamper.
+        // Same notify-once-per-eventAt pattern for memory tamper.
         if (memStatus.IsTamper && memStatus.LastEventAt > _lastNotifiedMemoryTamperEventAt)
         {
             _lastNotifiedMemoryTamperEventAt = memStatus.LastEventAt;
@@ -576,11 +576,11 @@ public sealed class DesktopApp : ApplicationContext, ISetupHost, IWizardHost
                     ShowMainWindow("/?update=ssg");
                     break;
                 case "config-guard":
-                    // configguard-v0 — jump to the Config Guard page.
+                    // Jump to the Config Guard page.
                     ShowMainWindow("/config-guard");
                     break;
                 case "memory-guard":
-                    // memoryguard-v0 — jump to the Memory Guard page.
+                    // Jump to the Memory Guard page.
                     ShowMainWindow("/memory-guard");
                     break;
                 case "pending-approval":
