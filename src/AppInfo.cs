@@ -45,9 +45,9 @@ public static class AppInfo
             }
 
             // Location is empty for a single-file publish — fall back to the assembly version.
-            var meta = asm.GetName().Version;
-            if (meta is not null)
-                return meta.ToString();
+            var assemblyVersion = asm.GetName().Version;
+            if (assemblyVersion is not null)
+                return assemblyVersion.ToString();
         }
         catch
         {

@@ -224,8 +224,8 @@ internal static class Program
 
     internal static void PrintStatus()
     {
-        string id = Paths.DalvalinHome();
-        string wizardPath = System.IO.Path.Combine(id, "wizard.json");
+        string home = Paths.DalvalinHome();
+        string wizardPath = System.IO.Path.Combine(home, "wizard.json");
 
         object? state = null;
         bool exists = false;
@@ -257,7 +257,7 @@ internal static class Program
             version = AppInfo.Version,
             platform = "win32",
             arch = "x64",
-            codexHome = id,
+            codexHome = home,
             ssg = new { path = ssg, resolved = ssg is not null },
             wizardStateFile = new { path = wizardPath, exists, setupState = state },
         };

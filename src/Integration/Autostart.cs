@@ -190,16 +190,14 @@ public static class Autostart
         // keeps returning true until SetEnabled is called.
         if (prefs.Autostart is null)
         {
-            var status = Status();
-            return (Notify: true, Status: status);
+            return (Notify: true, Status: Status());
         }
         // Re-arm lost Run key (manual deletion).
         if (prefs.Autostart is true && !Status().Enabled)
         {
             // SetEnabled(true) also saves the preference again; if the write fails, the next start
             // retries it.
-            var after = SetEnabled(true);
-            return (Notify: false, Status: after);
+            return (Notify: false, Status: SetEnabled(true));
         }
         return (Notify: false, Status: Status());
     }

@@ -55,7 +55,7 @@ public static class DeepLink
         {
             using (var k = RegistryHive.CurrentUser().CreateSubKey(SchemeSubKey, writable: true)!)
             {
-                k.SetValue(null, $"URL:DalvaLin Protocol", RegistryValueKind.String);
+                k.SetValue(null, "URL:DalvaLin Protocol", RegistryValueKind.String);
                 // Windows needs the "URL Protocol" value to be present, even empty, before it
                 // treats the key as a link scheme.
                 k.SetValue("URL Protocol", "", RegistryValueKind.String);

@@ -298,8 +298,7 @@ public static class SsgCli
         if (cap.SpawnError != null) return map;
 
         // Splitting on an optional \r handles both CRLF and LF output from the CLI.
-        var parts = Regex.Split(cap.Out, @"\r?\n");
-        foreach (var line in parts)
+        foreach (var line in Regex.Split(cap.Out, @"\r?\n"))
         {
             var m = LineMarkerRe.Match(line);
             if (!m.Success || m.Groups[1].Value.Length == 0) continue;

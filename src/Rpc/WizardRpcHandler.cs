@@ -143,11 +143,11 @@ public sealed class WizardRpcHandler
                 // A JWT-shaped value, whether pasted directly or unwrapped from a deep link, goes
                 // to `auth activate --license`. Anything else is treated as an install token and
                 // passed as `--install-token=`.
-                string[] argsv = DesktopApp.LooksLikeLicenseJwt(paste)
+                string[] cliArgs = DesktopApp.LooksLikeLicenseJwt(paste)
                     ? ["auth", "activate", "--license", paste, "--json"]
                     : ["auth", "login", "--install-token=" + rawInput, "--json"];
                 CliAuthResult r = await SsgCli.RunCliAuthAsync(
-                    argsv,
+                    cliArgs,
                     () => WizardState.Save(s => s.AuthCompleted = true)
                 );
                 return AuthResponse(r);
